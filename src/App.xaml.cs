@@ -93,8 +93,9 @@ namespace FENSAVEX
                     if (proc.Id != curProc.Id)
                     {
                         Win32.SetForegroundWindow(proc.MainWindowHandle);
-                        return;
+                        break;
                     }
+                Current.Shutdown();
             }
         }
 

@@ -336,7 +336,7 @@ namespace FENSAVEX
 
             if (!CheckAccessControl(Environment.GetFolderPath(Environment.SpecialFolder.ApplicationData)))
             {
-                MessageBox.Show(Localize.GetStr("MainWindow_DenyMessage", DatabaseAccess.GetAppDataPath()), Localize.GetStr("War"), MessageBoxButton.OK,
+                MessageBox.Show(string.Format(Localize.GetStr("MainWindow_DenyMessage"), DatabaseAccess.GetAppDataPath()), Localize.GetStr("War"), MessageBoxButton.OK,
                     MessageBoxImage.Warning);
                 Environment.Exit(-1);
             }
@@ -598,8 +598,24 @@ namespace FENSAVEX
         }
 
 
+        /// <summary>
+        /// Scans the folder or drive given on the command line in DiskSpacePage's folder panel.
+        /// It waits until the application is idle, when the frame shows the page and the page and
+        /// its controls have loaded, so the scan handlers are attached and the panel's own Loaded
+        /// does not reset its scanning view.
+        /// </summary>
         private void StartScan()
         {
+            Dispatcher.BeginInvoke(System.Windows.Threading.DispatcherPriority.ApplicationIdle, new Action(() =>
+            {
+                DiskSpacePage page = frmMain.Content as DiskSpacePage;
+                if (page != null)
+                {
+                    page.gridSearchFolder.Visibility = Visibility.Visible;
+                    page.gridDiskSpace.Visibility = Visibility.Collapsed;
+                    page.searchFolder.StartScan(param[0]);
+                }
+            }));
         }
         private void HidePurchaseButton()
         {
@@ -858,6 +874,7 @@ namespace FENSAVEX
         {
             SettingWindow window = new SettingWindow();
             SettingViewModel model = new SettingViewModel();
+            window.DataContext = model;
 
             window.Owner = this;
 

@@ -467,20 +467,20 @@ namespace FENSAVEX.Core
 		}
 
 		/// <summary>
-		/// Binds the native SQLite backup functions exported from System.Data.SQLite.DLL. The entry
+		/// Binds the native SQLite backup functions exported from SQLite.Interop.dll. The entry
 		/// point names and the Cdecl convention must match those exports.
 		/// </summary>
-		[DllImport("System.Data.SQLite.DLL", CallingConvention = CallingConvention.Cdecl)]
+		[DllImport("SQLite.Interop.dll", CallingConvention = CallingConvention.Cdecl)]
 		internal static extern System.IntPtr sqlite3_backup_init(System.IntPtr destDb, byte[] destname, System.IntPtr srcDB, byte[] srcname);
-		[DllImport("System.Data.SQLite.DLL", CallingConvention = CallingConvention.Cdecl)]
+		[DllImport("SQLite.Interop.dll", CallingConvention = CallingConvention.Cdecl)]
 		internal static extern int sqlite3_backup_step(System.IntPtr backup, int pages);
-		[DllImport("System.Data.SQLite.DLL", CallingConvention = CallingConvention.Cdecl)]
+		[DllImport("SQLite.Interop.dll", CallingConvention = CallingConvention.Cdecl)]
 		internal static extern int sqlite3_backup_finish(System.IntPtr backup);
-		[DllImport("System.Data.SQLite.DLL", CallingConvention = CallingConvention.Cdecl)]
+		[DllImport("SQLite.Interop.dll", CallingConvention = CallingConvention.Cdecl)]
 		internal static extern int sqlite3_backup_pagecount(System.IntPtr backup);
-		[DllImport("System.Data.SQLite.DLL", CallingConvention = CallingConvention.Cdecl)]
+		[DllImport("SQLite.Interop.dll", CallingConvention = CallingConvention.Cdecl)]
 		internal static extern int sqlite3_backup_remaining(System.IntPtr backup);
-		[DllImport("System.Data.SQLite.DLL", CallingConvention = CallingConvention.Cdecl)]
+		[DllImport("SQLite.Interop.dll", CallingConvention = CallingConvention.Cdecl)]
 		internal static extern int sqlite3_sleep(int microsecond);
 
 		/// <summary>

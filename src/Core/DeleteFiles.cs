@@ -198,7 +198,7 @@ namespace FENSAVEX.Core
 				dr = this.databaseAccess.GetData(sql.ToString());
 				if (dr == null)
 					return;
-				if (dr.IsDBNull(0))
+				if (!dr.Read() || dr.IsDBNull(0))
 					return;
 				int tempId = Convert.ToInt32(dr["folderId"]);
 				long tempSize = (long)Convert.ToDouble(dr["folderSize"]);

@@ -5,6 +5,7 @@ using System.Collections.Generic;
 using System.Drawing;
 using System.IO;
 using System.Runtime.InteropServices;
+using FENSAVEX.Core.Db;
 #endregion
 
 namespace FENSAVEX.Core

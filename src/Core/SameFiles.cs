@@ -110,7 +110,7 @@ namespace FENSAVEX.Core
         {
             SQLiteDataReader dataStore = this.GetDuplicatesFromDataBase();
 
-            if (dataStore.IsDBNull(0))
+            if (!dataStore.HasRows)
             {
                 return null;
             }
@@ -205,7 +205,7 @@ namespace FENSAVEX.Core
                 return;
             }
 
-            if (dataReader.IsDBNull(0))
+            if (!dataReader.HasRows)
             {
                 return;
             }
@@ -293,8 +293,9 @@ namespace FENSAVEX.Core
   
         private void UpdateDataBaseWithSameNameSizeModifyTime(SQLiteDataReader dataReader)
         {
-            string name = dataReader["(folderName || modifyTime || folderSize)"].ToString();
-            int groupId = 0;
+            // The first row starts group 0.
+            string name = null;
+            int groupId = -1;
             this.databaseAccess.BeginTransaction();
             while (dataReader.Read())
             {
@@ -368,7 +369,7 @@ namespace FENSAVEX.Core
                 return;
             }
 
-            if (dataReader.IsDBNull(0))
+            if (!dataReader.HasRows)
             {
                 return;
             }
@@ -523,7 +524,7 @@ namespace FENSAVEX.Core
                 return;
             }
 
-            if (dataReader.IsDBNull(0))
+            if (!dataReader.HasRows)
             {
                 return;
             }
@@ -662,7 +663,7 @@ namespace FENSAVEX.Core
                 return;
             }
 
-            if (dataReader.IsDBNull(0))
+            if (!dataReader.HasRows)
             {
                 return;
             }
@@ -742,8 +743,8 @@ namespace FENSAVEX.Core
 
         private void UpdateDataBaseWithSameHash(SQLiteDataReader dataReader)
         {
-            string hashCode = dataReader["hashCode"].ToString();
-            int groupId = 0;
+            string hashCode = null;
+            int groupId = -1;
             if (this.cancelFlag)
             {
                 dataReader.Dispose();

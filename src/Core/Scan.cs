@@ -10,7 +10,6 @@ using System.Diagnostics;
 
 using FENSAVEX.Public;
 using FENSAVEX.Core.Db;
-using FENSAVEX.HashCode;
 
 namespace FENSAVEX.Core
 {
@@ -244,7 +243,7 @@ namespace FENSAVEX.Core
                                     files += subFiles;
                                     this.scanFolderCount += subFiles;
                                 }
-                                this.level = batchSqlLineCount - level + 1;
+                                this.fileLevel = batchSqlLineCount - level + 1;
                                 tableItem.Id = subFolderId;
                                 tableItem.Path = subDirectory;
                                 tableItem.Name = fileInfo.cFileName;

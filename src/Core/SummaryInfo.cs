@@ -178,7 +178,7 @@ namespace FENSAVEX.Core
             string sql = "SELECT sum(folderSize) FROM folder WHERE  groupId <> -1";
             System.Data.SQLite.SQLiteDataReader dr = dba.GetData(sql);
             // sum() over no matching rows yields NULL, which is returned as 0.
-            if (dr.IsDBNull(0))
+            if (!dr.Read() || dr.IsDBNull(0))
             {
                 return 0;
             }
@@ -194,7 +194,7 @@ namespace FENSAVEX.Core
             // so ".mp4" gives "mp4".
             string sql = "SELECT fileExtension FROM folder WHERE isFile = 1 GROUP BY fileExtension ORDER BY sum(folderSize) DESC";
             System.Data.SQLite.SQLiteDataReader dr = dba.GetData(sql);
-            if (dr.IsDBNull(0))
+            if (!dr.Read() || dr.IsDBNull(0))
             {
                 return "Nofile";
             }
@@ -210,7 +210,7 @@ namespace FENSAVEX.Core
             // column is read by name, so that name must match the expression text exactly.
             string sql = "SELECT sum(folderSize) FROM folder WHERE isFile = 1 GROUP BY fileExtension ORDER BY sum(folderSize) DESC";
             System.Data.SQLite.SQLiteDataReader dr = dba.GetData(sql);
-            if (dr.IsDBNull(0))
+            if (!dr.Read() || dr.IsDBNull(0))
             {
                 return 0;
             }
@@ -226,7 +226,7 @@ namespace FENSAVEX.Core
             // ".tmp", not "tmp".
             string sql = "SELECT sum(folderSize) FROM folder WHERE fileExtension = '" + (type ?? "").Replace("'", "''") + "' AND isFile = 1";
             System.Data.SQLite.SQLiteDataReader dr = dba.GetData(sql);
-            if (dr.IsDBNull(0))
+            if (!dr.Read() || dr.IsDBNull(0))
             {
                 return 0;
             }

@@ -93,13 +93,13 @@ namespace FENSAVEX.ViewModels
             {
                 FileFilter newFilter = new FileFilter();
 
-                ObservableCollection<FilterModel> allFilter = FileFilter.LoadFilters(file);
+                string[] allFilter = FileFilter.LoadFilters(file);
 
                 // ValidateName returns -1 when no filter has this name; any other value means it
                 // already exists. Only adding checks this.
                 if (FileFilter.ValidateName(allFilter, ObjFilter.FilterName) != -1)       // exist
                 {
-                    MessageBox.Show(Localize.GetStr("Filter_SameNameMsg", ObjFilter.FilterName), Localize.GetStr("Err"), MessageBoxButton.OK, MessageBoxImage.Hand);
+                    MessageBox.Show(string.Format(Localize.GetStr("Filter_SameNameMsg"), ObjFilter.FilterName), Localize.GetStr("Err"), MessageBoxButton.OK, MessageBoxImage.Hand);
 
                     return;
                 }

@@ -482,6 +482,15 @@ namespace FENSAVEX.ViewModels
                 ini.WriteBool("general", "checkversion", ObjSettings.CheckOnStartUp);
                 ini.WriteBool("general", "IsUseMemDB", ObjSettings.UseMemoryDB);
                 ini.WriteBool("general", "saveResults", ObjSettings.SaveScanHistory);
+                // The Explorer entry is added or removed only when the box was changed.
+                if (ObjSettings.IntegrateWithExplorer != ini.ReadBool("general", "integrated", false))
+                {
+                    Integrate integrate = new Integrate(Localize.GetStr("Setting_ExplorerMenuText"), System.Reflection.Assembly.GetExecutingAssembly().Location);
+                    if (ObjSettings.IntegrateWithExplorer)
+                        integrate.AddAppToExploer();
+                    else
+                        integrate.DelAppFromExploer();
+                }
                 ini.WriteBool("general", "integrated", ObjSettings.IntegrateWithExplorer);
                 ini.WriteDouble("duplicates", "size", ObjSettings.ExcludeFileSizeLessThan);
                 ini.WriteString("duplicates", "excludeType", ObjSettings.ExcludeFileTypes);

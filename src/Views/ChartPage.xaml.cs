@@ -57,6 +57,13 @@ namespace FENSAVEX.Views
             AutoLoadFilter();
         }
 
+        private void RingChart_SelectedNodeChanged(object sender, RoutedEventArgs e)
+        {
+            // The view model takes the chart itself, and refreshes the list and the window's back
+            // and forward buttons from it.
+            this.chartPageViewModel.SelectedNodeChangedCmd.Execute(this.ringChart);
+        }
+
         private void browseButton_Click(object sender, RoutedEventArgs e)
         {
             var sb = new StringBuilder();

@@ -61,6 +61,17 @@ namespace FENSAVEX.Views.Themes.Controls
             }
         }
 
+        /// <summary>
+        /// Scans the given folder as the Scan button does: its Click handler first, then its
+        /// command. MainWindow uses it for a folder given on the command line.
+        /// </summary>
+        public void StartScan(string path)
+        {
+            this.searchFolderViewModel.ScanPath = path;
+            this.BtnScan_Click(this, null);
+            this.searchFolderViewModel.ScanStartCmd.Execute(null);
+        }
+
         private void BtnScanStop_Click(object sender, RoutedEventArgs e)
         {
             this.gridScanDefault.Visibility = Visibility.Visible;

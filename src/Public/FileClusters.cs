@@ -1,0 +1,9 @@
+namespace FENSAVEX.Public
+{
+    /// <summary>
+    /// The clusters a record's data occupies.
+    /// </summary>
+    public class FileClusters
+    {
+    }
+}
