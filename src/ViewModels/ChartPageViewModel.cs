@@ -225,7 +225,8 @@ namespace FENSAVEX.ViewModels
             else
             {
                 this.ringChart.RemoveNode(delItem);
-                this.ringChart.BuildFENSAVEXNode(this.ringChart.list[0], 0);
+                this.rootNode = null;
+                this.ringChart.BuildFENSAVEXNode(this.ringChart.list[0], this.ringChart.list[0].Level);
             }
         }
 

@@ -500,7 +500,7 @@ namespace FENSAVEX.ViewModels
             FENSAVEXNode.HistoryManager = new ScanHistoryManager();
             // A missing saveResults key counts as true.
             bool isSave = ini.ReadBool("general", "saveResults", true);
-            ScanHistory history = FENSAVEXNode.HistoryManager.LoadHistory(DatabaseAccess.GetAppDataPath() + "\\", "CustomerFolder", summary);            
+            ScanHistory history = FENSAVEXNode.HistoryManager.LoadHistory(DatabaseAccess.GetAppDataPath() + "\\", "CustomerFolder", new SummaryInfo());            
             if (!isSave || !Integrate.IsPro)
             {                
                 hasHistory = false;

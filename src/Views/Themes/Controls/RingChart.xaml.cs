@@ -388,7 +388,7 @@ namespace FENSAVEX.Views.Themes.Controls
             for (; parent != null; parent = parent.Parent) // remove upper levels, too
                 parent.Size -= node.Size;
             foreach (FENSAVEXNode remainItem in list)
-                if (remainItem.Level > node.Level && remainItem.FullPath.Contains(node.FullPath)) // remove other sub nodes, too
+                if (remainItem.Level > node.Level && remainItem.FullPath.Contains(node.FullPath + @"\")) // remove other sub nodes, too
                 {
                     remainItem.ID = -1; // mark the attr, so that the node will be deleted below
                     if (remainItem.Parent != null)
