@@ -17,6 +17,10 @@ namespace FENSAVEX.Views.Themes.Controls
         {
             this.InitializeComponent();
             this.diskSpaceViewModel = new FENSAVEX.ViewModels.DiskSpaceViewModel();
+            // The buttons follow the worker, not the clicks: Scan comes back only once a stopped
+            // worker has ended, since a second run on the busy worker throws.
+            this.diskSpaceViewModel.OnDriveScanStarted += new System.EventHandler(this.DriveScanStarted);
+            this.diskSpaceViewModel.OnDriveScanCanceled += new System.EventHandler(this.DriveScanCanceled);
             this.DataContext = this.diskSpaceViewModel;
         }
 
@@ -38,15 +42,15 @@ namespace FENSAVEX.Views.Themes.Controls
             }
         }
 
-        private void BtnScan_Click(object sender, RoutedEventArgs e)
+        // Both events come on the UI thread: Started from the Scan command, Canceled from the
+        // worker's RunWorkerCompleted.
+        private void DriveScanStarted(object sender, System.EventArgs e)
         {
-            // The Scan button is hidden while a scan runs, since the view model starts a second
-            // run on the same busy worker.
             this.gridScanDefault.Visibility = Visibility.Collapsed;
             this.gridScaning.Visibility = Visibility.Visible;
         }
 
-        private void BtnScanStop_Click(object sender, RoutedEventArgs e)
+        private void DriveScanCanceled(object sender, System.EventArgs e)
         {
             this.gridScanDefault.Visibility = Visibility.Visible;
             this.gridScaning.Visibility = Visibility.Collapsed;
