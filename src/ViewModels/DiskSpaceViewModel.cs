@@ -140,8 +140,8 @@ namespace FENSAVEX.ViewModels {
 
         private void ScanPause_ExecuteCommand(object obj) {
             if (scan != null) {
-                // Flips the flag directly; IsScanedPause is left unchanged.
-                scan.pauseFlag = !scan.pauseFlag;
+                // Flips IsScanedPause, which also writes scan.pauseFlag, so Stop can clear it.
+                IsScanedPause = !IsScanedPause;
             }
         }
 
@@ -177,6 +177,8 @@ namespace FENSAVEX.ViewModels {
             // The assignment keeps the ini choice in withHash for OnScanProgress.
             if (withHash = GetHashType()) {
                 percentage = 80;
+            } else {
+                percentage = 100;
             }
             if (summary == null) {
                 summary = new SummaryInfo();
@@ -325,7 +327,7 @@ namespace FENSAVEX.ViewModels {
             get { return driver; }
             set {
                 driver = value;
-                scanPath = driver.Name;
+                scanPath = driver != null ? driver.Name : null;
                 ScanedFolderPath = scanPath;
                 if (driver != null) {
                     // For a drive that is not ready, scanPath is already updated but the history

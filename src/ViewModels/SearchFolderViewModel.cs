@@ -312,7 +312,7 @@ namespace FENSAVEX.ViewModels
         private void ScanPause_ExecuteCommand(object obj)
         {            
             if (scan != null)
-                scan.pauseFlag = !scan.pauseFlag;
+                IsScanedPause = !IsScanedPause;
         }
         private void ScanStop_ExecuteCommand(object obj)
         { 
@@ -357,11 +357,12 @@ namespace FENSAVEX.ViewModels
                 try
                 {
                     scanDrive = new DriveInfo(summary.ScanPath);
-                    // A drive that is not ready returns without setting e.Cancel. Completion
-                    // therefore takes the finished path and calls SaveHistory.
+                    // A drive that is not ready is reported as cancelled, so completion skips
+                    // the finished path and SaveHistory.
                     if (scanDrive == null || !scanDrive.IsReady) 
                     {
                         XEventHandler.ShouldRefresh(false);
+                        e.Cancel = true;
                         return;
                     }
                     LogWriter.Instance.WriteToLog("Scan drive {0}", scanDrive.Name);
