@@ -301,8 +301,7 @@ namespace FENSAVEX.ViewModels
 
         private void Add_Exclude_Folder_ExecCommand(object sender)
         {
-            folderBrowserDialog.ShowDialog();
-            if (folderBrowserDialog.SelectedPath != string.Empty)
+            if (folderBrowserDialog.ShowDialog() == DialogResult.OK && folderBrowserDialog.SelectedPath != string.Empty)
             {
                 string folder = folderBrowserDialog.SelectedPath;
                 if (ObjSettings.ExcludedFolderList.Count == 0)
@@ -338,7 +337,7 @@ namespace FENSAVEX.ViewModels
         /// <summary>
         /// Copies color.ini from the application folder over the one in the app-data folder,
         /// overwriting it, then reloads colours from GetColorPath. Any failure in copying or
-        /// loading is swallowed without a message.
+        /// loading is shown in an error message.
         /// </summary>
         private void Restore_Colors_ExecCommand(object sender)
         {
@@ -354,8 +353,9 @@ namespace FENSAVEX.ViewModels
                     DatabaseAccess.GetAppPath() + @"\color.ini", DatabaseAccess.GetAppDataPath() + @"\color.ini", true);
                 this.LoadColorSettings();
             }
-            catch
+            catch (Exception e)
             {
+                FENSAVEXDrawing.ErrMsg(e.Message);
             }
           
         }
