@@ -97,8 +97,7 @@ namespace FENSAVEX.ViewModels {
         public FileInfomLst TheFiles {
             get { return theFiles; }
             set {
-                // A null result becomes an empty list without regrouping; ConstructGroupList needs
-                // at least one file.
+                // A null result becomes an empty list without regrouping.
                 if (value == null) {
                     theFiles = new FileInfomLst();
                     return;
@@ -145,6 +144,7 @@ namespace FENSAVEX.ViewModels {
         private void ConstructGroupList() {
             int selectLow = 0;
             groupLists.Clear();
+            if (theFiles.Count == 0) return;
             if (theFiles.Count == 1) {
                 var gfileList = new FileInfomLst();
                 gfileList.Add(theFiles[0]);
@@ -227,14 +227,15 @@ namespace FENSAVEX.ViewModels {
             deleting = true;
             deleteFiles = new DeleteFiles();
             deleteFiles.OnProcess += ShowDeleteProcess;
-            // The returned list replaces the field directly, without going through the TheFiles
-            // setter.
-            theFiles = deleteFiles.DeleteSelectedFiles(theFiles,leaveShortCut);
+            // The returned list goes through the TheFiles setter, so groupLists is rebuilt from
+            // the files left.
+            TheFiles = deleteFiles.DeleteSelectedFiles(theFiles,leaveShortCut);
             Selected = SomeFilesSelected();
             string totalSize = GetTotalFileSize();
             summary = string.Format("Files: {0}   Groups: {1}   Total Size: {2}",
                 TheFiles.Count, groupLists.Count, totalSize);
-            // Notifications are raised by hand because the fields were set directly.
+            // Notifications are raised by hand because neither the fields nor the TheFiles setter
+            // raise them.
             OnPropertyChanged("TheFiles");
             OnPropertyChanged("Summary");
             OnPropertyChanged("Selected");
@@ -263,17 +264,20 @@ namespace FENSAVEX.ViewModels {
             // stream is closed.
             FileStream fs = File.Create(fileName);
             StreamWriter sw = new StreamWriter(fs);
-            foreach (FileInfom fileInfo in theFiles) {
-                sw.WriteLine(GetResultLine(fileInfo));
+            try {
+                foreach (FileInfom fileInfo in theFiles) {
+                    sw.WriteLine(GetResultLine(fileInfo));
+                }
+            } finally {
+                sw.Dispose();
+                fs.Dispose();
             }
-            sw.Dispose();
-            fs.Dispose();
         }
 
         private String GetResultLine(FileInfom result) {
             // Writes one line per file with no header: name, path, size, modified, created, joined
-            // by commas.
-            return result.Filename + "," + result.Path + "," + result.Size + "," + result.Modified + "," + result.Created;
+            // by commas. Name and path are quoted, as they may hold commas.
+            return "\"" + result.Filename + "\",\"" + result.Path + "\"," + result.Size + "," + result.Modified + "," + result.Created;
         }
 
         /// <summary>
