@@ -33,7 +33,8 @@ namespace FENSAVEX
 
         /// <summary>
         /// One shared reporter. SendReport and SendReportSilently set its Silent flag before each
-        /// send, so the flag keeps whatever the last call set.
+        /// send, under a lock on the reporter so a send from another thread can't change it
+        /// between; the flag keeps whatever the last call set.
         /// </summary>
         private static CrashReporterDotNET.ReportCrash _reportCrash;
         /// <summary>
@@ -192,14 +193,20 @@ namespace FENSAVEX
 
         public static void SendReport(Exception exception, string developerMessage = "")
         {
-            _reportCrash.Silent = false;
-            _reportCrash.Send(exception);
+            lock (_reportCrash)
+            {
+                _reportCrash.Silent = false;
+                _reportCrash.Send(exception);
+            }
         }
 
         public static void SendReportSilently(Exception exception, string developerMessage = "")
         {
-            _reportCrash.Silent = true;
-            _reportCrash.Send(exception);
+            lock (_reportCrash)
+            {
+                _reportCrash.Silent = true;
+                _reportCrash.Send(exception);
+            }
         }
     }
 }

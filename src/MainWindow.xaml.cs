@@ -578,7 +578,7 @@ namespace FENSAVEX
                 {
                     System.Diagnostics.Process.Start(path);
                 }
-                catch { }
+                catch { throw; }
             }
             catch (System.Exception e)
             {
