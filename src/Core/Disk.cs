@@ -21,12 +21,14 @@ namespace FENSAVEX.Core
             string sVolume = @"\\.\" + volumeLetter;
             this.hVolume = NativeMethods.CreateFile(sVolume, FileAccess.Read, FileShare.ReadWrite, IntPtr.Zero, FileMode.Open, 0, IntPtr.Zero);
 
-            if (this.hVolume != IntPtr.Zero)
+            // CreateFile signals failure with -1, kept as zero so later calls see no volume open.
+            if (this.hVolume != IntPtr.Zero && this.hVolume != new IntPtr(-1))
             {
                 return this.hVolume;
             }
             else
             {
+                this.hVolume = IntPtr.Zero;
                 return IntPtr.Zero;
             }
         }
@@ -50,7 +52,8 @@ namespace FENSAVEX.Core
                 IntPtr pBitmapBuff = Marshal.AllocHGlobal(67108864);
                 IntPtr pStringBuff = pBitmapBuff;
 
-                NativeMethods.DeviceIoControl(
+                // A failed call leaves the output unfilled, so null is returned as for no volume.
+                if (!NativeMethods.DeviceIoControl(
                     this.hVolume,
                     0x9006F,
                     pWritebuff,
@@ -58,7 +61,12 @@ namespace FENSAVEX.Core
                     pStringBuff,
                     67108864,
                     out nBufferSize,
-                    IntPtr.Zero);
+                    IntPtr.Zero))
+                {
+                    handleSVib.Free();
+                    Marshal.FreeHGlobal(pBitmapBuff);
+                    return null;
+                }
 
                 STARTING_VCN_INPUT_BUFFER sResult = (STARTING_VCN_INPUT_BUFFER)Marshal.PtrToStructure(pWritebuff, typeof(STARTING_VCN_INPUT_BUFFER));
 
@@ -88,6 +96,7 @@ namespace FENSAVEX.Core
             if (this.hVolume != IntPtr.Zero)
             {
                 NativeMethods.CloseHandle(this.hVolume);
+                this.hVolume = IntPtr.Zero;
             }
         }
 
