@@ -28,10 +28,10 @@ namespace FENSAVEX.Core
 
         private IntPtr hVolume;
         /// <summary>
-        /// Static, so every Ntfs instance shares it. Constructing an instance for another volume
-        /// replaces the geometry that all instances use for addresses and record size.
+        /// Per instance, so each Ntfs keeps its own volume's geometry for addresses and record
+        /// size.
         /// </summary>
-        static private Base.BOOT_BLOCK boot;
+        private Base.BOOT_BLOCK boot;
         private const int FILE_RECORD_HEADER_FLAG_FILE = 0x0001;
         /// <summary>
         /// GetFileRecordRunsCount tests this bit, and records carrying it report no data runs.
@@ -53,7 +53,8 @@ namespace FENSAVEX.Core
         private int iClusterSize;
         /// <summary>
         /// File records per cluster, not a byte count. 4096-byte clusters with 1024-byte records
-        /// give 4. Extent lengths in clusters are multiplied by it to count records.
+        /// give 4; clusters smaller than a record give 0, so extent record counts are taken from
+        /// iClusterSize and the record size instead.
         /// </summary>
         private int iClusterSizeKo;
 
@@ -128,7 +129,7 @@ namespace FENSAVEX.Core
 			get { return this._step; }
 			set
 			{
-				if ((value == 0) && (value > 1024)) { this._step = 1024; }
+				if ((value == 0) || (value > 1024)) { this._step = 1024; }
 				else
 				{
 					this._step = value;
@@ -228,10 +229,10 @@ namespace FENSAVEX.Core
                 for (int i = 0; i < extentPubs.Length; i++)
                 {
 
-                    // Records in an extent are the clusters in the run × records per cluster, e.g.
-                    // 100 × 4 = 400. Convert.ToUInt32 throws OverflowException above
+                    // Records in an extent are the run's bytes over the record size, e.g.
+                    // 100 × 4096 / 1024 = 400. Convert.ToUInt32 throws OverflowException above
                     // uint.MaxValue.
-                    uint num = Convert.ToUInt32(pMFT.Clusters.Extents[i].NextVcn * (ulong)iClusterSizeKo);
+                    uint num = Convert.ToUInt32(pMFT.Clusters.Extents[i].NextVcn * (ulong)iClusterSize / GetBytesPerFileRecord());
                     // The last extent gets whatever remains of NumberOfRecord, so the per-extent
                     // counts always add up to it. With 560 records and a first extent of 400, the
                     // last gets 160.
@@ -302,8 +303,9 @@ namespace FENSAVEX.Core
 		/// <returns></returns>
 		public bool MftRead(Scan scan)
 		{
-            // mftInfos must already be set by RetrievesMftInfos; a null value throws
-            // NullReferenceException here.
+            // mftInfos must already be set by RetrievesMftInfos; a null value returns false.
+            if (mftInfos == null)
+                return false;
             this._step = mftInfos.NumberOfRecord;
             return MftRead(true, true, scan);
 		}
@@ -633,7 +635,7 @@ namespace FENSAVEX.Core
             bool retVal = false;
 
             // Nothin' to read
-            if (uiCurrentPos >= mftInfos.NumberOfRecord)
+            if (mftInfos != null && uiCurrentPos >= mftInfos.NumberOfRecord)
                 return false;
 
             
@@ -657,6 +659,8 @@ namespace FENSAVEX.Core
                             nIndex = i;
                             r_to_end = sum - uiCurrentPos;
                             r_to_end = mftInfos.Extent[nIndex].NumberOfRecords - r_to_end;
+                            // Reading starts at the extent's first record, so the index does too.
+                            irec = (int)(uiCurrentPos - r_to_end);
                             break;
                         }
                     }
@@ -1141,9 +1145,9 @@ namespace FENSAVEX.Core
                 ulong size = 0;
                 for (int i = 0; i < mftInfos.Extent.Length; i++)
                 {
-                    ulong c = mftInfos.Extent[i].NextVcn * (ulong)(iClusterSizeKo);
+                    ulong c = mftInfos.Extent[i].NextVcn * (ulong)iClusterSize / GetBytesPerFileRecord();
                     size += c;
-                    if (index <= (long)size)
+                    if (index < (long)size)
                     {
                         index = nIndex;
                         return mftInfos.Extent[i].Lcn;
