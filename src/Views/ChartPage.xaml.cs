@@ -69,7 +69,7 @@ namespace FENSAVEX.Views
             var sb = new StringBuilder();
             var node = ringChart.SelectedNode;
             // The /select switch opens the containing folder with the item highlighted.
-            sb.AppendFormat("/select, {0}", node.FullPath);
+            sb.AppendFormat("/select, \"{0}\"", node.FullPath);
             // The node reflects the scan, not the disk as it is now. The item may be gone since
             // then, so its existence is checked before Explorer is launched.
             FileInfo fileinfo = new FileInfo(node.FullPath);
@@ -166,9 +166,9 @@ namespace FENSAVEX.Views
             newFilters.AddRange(newFilterNames);
             // When the first and last names match, the last one is dropped so the prompt is listed
             // once. For example, [prompt, Images, prompt] becomes [prompt, Images].
-            if (newFilters[0].CompareTo(newFilters[newFilters.Count-1]) == 0)
+            if (newFilters.Count > 1 && newFilters[0].CompareTo(newFilters[newFilters.Count-1]) == 0)
             {
-                newFilters.Remove(newFilters[newFilters.Count - 1]);
+                newFilters.RemoveAt(newFilters.Count - 1);
             }
             // The two action entries go last and are recognised by their text in
             // FilterCombo_SelectionChanged. A filter with the same name would therefore act as the
@@ -183,6 +183,10 @@ namespace FENSAVEX.Views
         {
             var AddFilter = Localize.GetStr("AddFilter");
             var SetFilter = Localize.GetStr("ConfigFilter");
+            // Replacing the ItemsSource in AutoLoadFilter clears the selection; there is nothing
+            // to act on then.
+            if (this.FilterCombo.SelectedItem == null)
+                return;
             var selectFilter = this.FilterCombo.SelectedItem.ToString();
             if (selectFilter == AddFilter)
             {

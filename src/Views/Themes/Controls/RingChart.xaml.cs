@@ -100,10 +100,11 @@ namespace FENSAVEX.Views.Themes.Controls
         /// <param name="currentLevel"></param>
         public void BuildFENSAVEXNode(FENSAVEXNode node, int currentLevel)
         {
-            // Paths of the previous build are hidden, not removed from chartGrid.
+            // Paths of the previous build are removed from chartGrid, since each build adds new
+            // ones.
             foreach (FENSAVEXNode itemToHide in list)
                 if (itemToHide.NodePath != null)
-                    itemToHide.NodePath.Visibility = Visibility.Hidden;
+                    this.chartGrid.Children.Remove(itemToHide.NodePath);
 
             this.list.Clear();
             // Removing first keeps a single subscription when the same node is rebuilt, e.g. on
@@ -216,6 +217,8 @@ namespace FENSAVEX.Views.Themes.Controls
             
             // Reloads from the path saved by the level-0 load.
             FENSAVEXNode root = FENSAVEXNode.Load(rootPathStr, 0, maxLevel);
+            if (root == null)
+                return;
             this.BuildFENSAVEXNode(root, 0);
             this.RootFadeIn();
             this.rootLevel = 0;
@@ -373,6 +376,9 @@ namespace FENSAVEX.Views.Themes.Controls
                 timer.Stop();
             }
 
+            // Read by Collapseboard_Completed to turn the rebuilt chart to where the animation
+            // ended.
+            this.endAngle = list[0].StartAngle;
             this.BeginStoryboard(backboard);
         }
 
@@ -739,9 +745,9 @@ namespace FENSAVEX.Views.Themes.Controls
             {
                 if (item != oldNode)
                 {
-                    // Items containing the old centre's path are not faded in; they keep their
-                    // opacity.
-                    if (!item.FullPath.Contains(this.oldNode.FullPath))
+                    // Items under the old centre's path are not faded in; they keep their
+                    // opacity. The trailing backslash keeps a sibling "ab" from matching "a".
+                    if (!item.FullPath.Contains(this.oldNode.FullPath + @"\"))
                     {
                         DoubleAnimation animation = new DoubleAnimation();
                         animation.Duration = new Duration(TimeSpan.Parse("0:0:1"));
