@@ -168,6 +168,7 @@ namespace FENSAVEX.Core
         {
             // FindFirstFile signals failure with INVALID_HANDLE_VALUE, which is -1.
             IntPtr invalidHandle = new IntPtr(-1);
+            IntPtr hFind = invalidHandle;
             long folderSize = 0;
             long subFolderSize = 0;
             int subFolderId = 0;
@@ -191,7 +192,7 @@ namespace FENSAVEX.Core
                 WIN32_FIND_DATA fileInfo;
                 // The "*" pattern returns every entry, including "." and "..", which are filtered
                 // out below.
-                IntPtr hFind = FindFirstFile(directory + "\\*", out fileInfo);
+                hFind = FindFirstFile(directory + "\\*", out fileInfo);
                 if (hFind == invalidHandle)
                 {
                     summary.QuantityOfDenied += 1;
@@ -306,13 +307,20 @@ namespace FENSAVEX.Core
                     }
                 }
                 while (FindNextFile(hFind, out fileInfo) == true); // loop
-                FindClose(hFind);
             }
             catch
             {
                 // Any exception in the walk counts the folder as denied and returns the bytes
                 // summed so far.
                 this.summary.QuantityOfDenied += 1;
+            }
+            finally
+            {
+                // Also closes the search when a cancel or an exception leaves the loop early.
+                if (hFind != invalidHandle)
+                {
+                    FindClose(hFind);
+                }
             }
             return folderSize;
         }
@@ -533,6 +541,7 @@ namespace FENSAVEX.Core
                 this.mft = this.ntfs.RetrievesMftInfos();
                 if (this.mft == null)
                 {
+                    this.disk.Close();
                     return false;
                 }
                 // Copies only the delegates subscribed at this moment. Handlers added to this Scan
@@ -566,6 +575,7 @@ namespace FENSAVEX.Core
             {
                         this.DBAccess.RollBackTransaction();
                         LogWriter.Instance.WriteToLog("Dbaccess rollback trans");
+                        this.disk.Close();
                         return true;
             }
                     this.DBAccess.CommitTransaction();
@@ -575,6 +585,7 @@ namespace FENSAVEX.Core
                 {
                     LogWriter.Instance.WriteToLog("StartScanNTFSDrive Exception:{0} {1}", ex.Message, ex.StackTrace);
                     this.DBAccess.RollBackTransaction();
+                    this.disk.Close();
                     return false;
                 }
             }
