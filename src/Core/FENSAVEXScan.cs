@@ -43,17 +43,17 @@ namespace FENSAVEX.Core
 		{
 			sql = "insert into files values(";
 			strBuilder = new StringBuilder(sql);
-			strBuilder.AppendFormat("{0},'{1}',{2})", folder_id, DatabaseAccess.QuoteString(fileName), fileSize);//暂时没有存储父文件夹的 id
+			strBuilder.AppendFormat("{0},'{1}',{2})", folder_id, DatabaseAccess.QuoteString(fileName), fileSize);//存储所在文件夹的 id
 			dbAccess.ExecuteSql(strBuilder.ToString());
 
 		}
 
 		//存储文件夹信息
-		private void InsertFolderInfo(string path, string dirName, long folderSize)
+		private void InsertFolderInfo(string path, string dirName, long folderSize, int folderId)
 		{
 			sql = "insert into folder values(";
 			strBuilder = new StringBuilder(sql);
-			strBuilder.AppendFormat("{0},'{1}','{2}',{3},{4})", folder_id, DatabaseAccess.QuoteString(path), DatabaseAccess.QuoteString(dirName), folderSize, parent_id);
+			strBuilder.AppendFormat("{0},'{1}','{2}',{3},{4})", folderId, DatabaseAccess.QuoteString(path), DatabaseAccess.QuoteString(dirName), folderSize, parent_id);
 			dbAccess.ExecuteSql(strBuilder.ToString()); //存储子目录信息
 		}
 
@@ -71,6 +71,8 @@ namespace FENSAVEX.Core
 			}
 			catch 
 			{
+				dbAccess.RollBackTransaction();
+				throw;
 			}
 			dbAccess.CommitTransaction();
 		}
@@ -90,11 +92,15 @@ namespace FENSAVEX.Core
 				MessageBox.Show("Error in ScanFolder: " + e.Message);
 				
 				//遇到了异常，跳过错误目录继续扫描
+				direcotry_size = 0;
 				return;
 			}
 			folderInfo = folderMother.GetDirectories();
 			FileInfo[] theFileInf = folderMother.GetFiles();
 
+			// The folder takes its id before its subfolders, so its files and its own row carry the same id
+			int folderId = ++folder_id;
+			int parentId = parent_id;
 			folder_size = 0;
 			// Deal with the files
 			foreach (FileInfo file in theFileInf)
@@ -104,7 +110,7 @@ namespace FENSAVEX.Core
 			}
 
 			// Deal with the folder
-			direcotry_size += folder_size;
+			long folderTotal = folder_size;
 
 
 
@@ -116,18 +122,18 @@ namespace FENSAVEX.Core
 				foreach (DirectoryInfo folder in folderInfo)
 				{
 
-					parent_id++;
+					parent_id = folderId;
 
 					ScanFolder(folder.FullName);
-					parent_id--;
-					direcotry_size += folder_size;
+					parent_id = parentId;
+					folderTotal += direcotry_size;
 
 				}
 			}
 
-			InsertFolderInfo(folderMother.FullName, folderMother.Name, direcotry_size);
-			direcotry_size = 0;
-			folder_id++;
+			InsertFolderInfo(folderMother.FullName, folderMother.Name, folderTotal, folderId);
+			// Hands this folder's total to the caller
+			direcotry_size = folderTotal;
 		}
 
 
