@@ -41,8 +41,8 @@ namespace FENSAVEX.Core
         {
 			get
 			{
-				// The ini file is read again on every get with a default of true, so the mode can
-				// differ between construction and a later SyncMemDB.
+				// The ini file is read again on every get with a default of true. SyncMemDB uses the
+				// isUseMemDB field, so it keeps the mode the constructor read.
 				isUseMemDB = iniFile.ReadBool("general", "IsUseMemDB", true);
 				return isUseMemDB;
 			}
@@ -130,6 +130,17 @@ namespace FENSAVEX.Core
 
 		public void Dispose()
 		{
+			// A sync still running uses conn, so it is waited for first.
+			if (syncQThread != null)
+			{
+				syncQThread.Join();
+			}
+
+			if (syncThread != null)
+			{
+				syncThread.Join();
+			}
+
 			if (command != null)
 			{
 				command.Dispose();
@@ -210,10 +221,13 @@ namespace FENSAVEX.Core
 				databasePath = dataPath;
 
 				string myPath = GetAppDataPath() + "\\my.sqlite";
-				// File mode works on a copy of the template from the application folder, placed in
-				// my.sqlite. dataPath is written only later, when SyncMemDB copies my.sqlite over
-				// it.
-				CopyDataBase();
+				// File mode works on a copy placed in my.sqlite: of the history file at dataPath when
+				// isHistory is true, else of the template from the application folder. dataPath is
+				// written only later, when SyncMemDB copies my.sqlite over it.
+				if (isHistory)
+					File.Copy(dataPath, myPath, true);
+				else
+					CopyDataBase();
 
 
 				SQLiteConnectionStringBuilder conn_builder = new SQLiteConnectionStringBuilder();
@@ -300,11 +314,15 @@ namespace FENSAVEX.Core
 			{
                 IsSyncing = false;
 
-                var bugReport = new BugReportWindow();
-                bugReport.InitBugReport(ex);
-                bool? dialogResult = bugReport.ShowDialog();
-                if (dialogResult == false)
-                    Application.Exit();
+                // A window needs the UI thread, so the report is shown there.
+                System.Windows.Application.Current.Dispatcher.BeginInvoke(new Action(() =>
+                {
+                    var bugReport = new BugReportWindow();
+                    bugReport.InitBugReport(ex);
+                    bool? dialogResult = bugReport.ShowDialog();
+                    if (dialogResult == false)
+                        Application.Exit();
+                }));
 			}
 		}
 
@@ -334,13 +352,13 @@ namespace FENSAVEX.Core
 						{
 							syncAbort = true;
 
-							// Backup sets syncAbort back to false once it has finished. That reset
-							// is the only way out of this loop, so removing it would spin here
-							// forever.
-							while (syncAbort)
+							// Waits until the running flush has ended; a flush already past Backup
+							// never sees the flag, so it is cleared here for the next flush.
+							while (syncThread.IsAlive)
 							{
 								Thread.Sleep(5);
 							}
+							syncAbort = false;
 						}
 					}
 				}
@@ -352,11 +370,15 @@ namespace FENSAVEX.Core
 			}
 			catch (Exception ex)
 			{
-                var bugReport = new BugReportWindow();
-                bugReport.InitBugReport(ex);
-                bool? dialogResult = bugReport.ShowDialog();
-                if (dialogResult == false)
-                    Application.Exit();
+                // A window needs the UI thread, so the report is shown there.
+                System.Windows.Application.Current.Dispatcher.BeginInvoke(new Action(() =>
+                {
+                    var bugReport = new BugReportWindow();
+                    bugReport.InitBugReport(ex);
+                    bool? dialogResult = bugReport.ShowDialog();
+                    if (dialogResult == false)
+                        Application.Exit();
+                }));
 			}
 		}
 
@@ -366,7 +388,7 @@ namespace FENSAVEX.Core
 		/// </summary>
 		public void SyncMemDB()
 		{
-            if (IsUseMemDB)
+            if (isUseMemDB)
             {
                 LogWriter.Instance.WriteToLog("sync request");
 
@@ -383,9 +405,10 @@ namespace FENSAVEX.Core
                 syncQThread = new Thread(new ThreadStart(SyncQ));
                 syncQThread.Start();
             }
-            else
+            else if (String.Compare(Path.GetFullPath(conn.FileName), Path.GetFullPath(databasePath), true) != 0)
             {
-                File.Copy(GetAppDataPath() + "\\" + "my.sqlite", databasePath, true);
+                // conn works on its own file; when that is databasePath there is nothing to copy.
+                File.Copy(conn.FileName, databasePath, true);
             }
 		}
 		#endregion
@@ -523,10 +546,14 @@ namespace FENSAVEX.Core
 			}
 
             LogWriter.Instance.WriteToLog("backup finish"); 
-			sqlite3_backup_finish(backup);
+			// finish returns the error of a failed step, such as an I/O error or a full disk.
+			rc = sqlite3_backup_finish(backup);
             LogWriter.Instance.WriteToLog("backup done"); 
-			// Clearing the flag here is what releases the wait loop in SyncQ.
+			bool failed = rc != (int)SQLiteErrorCode.Ok && !syncAbort;
+			// Clearing the flag here ends the abort; SyncQ clears it too once the flush has ended.
 			syncAbort = false;
+			if (failed)
+				throw new SQLiteException((SQLiteErrorCode)rc, "backup failed");
 		}
 		#endregion
 
