@@ -112,6 +112,7 @@ namespace FENSAVEX.Core
 
             if (!dataStore.HasRows)
             {
+                dataStore.Dispose();
                 return null;
             }
 
@@ -207,6 +208,7 @@ namespace FENSAVEX.Core
 
             if (!dataReader.HasRows)
             {
+                dataReader.Dispose();
                 return;
             }
 
@@ -371,6 +373,7 @@ namespace FENSAVEX.Core
 
             if (!dataReader.HasRows)
             {
+                dataReader.Dispose();
                 return;
             }
 
@@ -526,6 +529,7 @@ namespace FENSAVEX.Core
 
             if (!dataReader.HasRows)
             {
+                dataReader.Dispose();
                 return;
             }
 
@@ -665,6 +669,7 @@ namespace FENSAVEX.Core
 
             if (!dataReader.HasRows)
             {
+                dataReader.Dispose();
                 return;
             }
 

@@ -180,6 +180,7 @@ namespace FENSAVEX.Core
             // sum() over no matching rows yields NULL, which is returned as 0.
             if (!dr.Read() || dr.IsDBNull(0))
             {
+                dr.Dispose();
                 return 0;
             }
             long size = (long)Convert.ToDouble(dr[0]);
@@ -196,6 +197,7 @@ namespace FENSAVEX.Core
             System.Data.SQLite.SQLiteDataReader dr = dba.GetData(sql);
             if (!dr.Read() || dr.IsDBNull(0))
             {
+                dr.Dispose();
                 return "Nofile";
             }
             string maxType = dr["fileExtension"].ToString().TrimStart(new Char[] { '.' });
@@ -212,6 +214,7 @@ namespace FENSAVEX.Core
             System.Data.SQLite.SQLiteDataReader dr = dba.GetData(sql);
             if (!dr.Read() || dr.IsDBNull(0))
             {
+                dr.Dispose();
                 return 0;
             }
             long maxSize = (long)Convert.ToDouble(dr["sum(folderSize)"]);
@@ -228,6 +231,7 @@ namespace FENSAVEX.Core
             System.Data.SQLite.SQLiteDataReader dr = dba.GetData(sql);
             if (!dr.Read() || dr.IsDBNull(0))
             {
+                dr.Dispose();
                 return 0;
             }
             long size = (long)Convert.ToDouble(dr["sum(folderSize)"]);
