@@ -450,6 +450,7 @@ namespace FENSAVEX.Core
 				}
 				else
 				{
+					reader_test.Dispose();
 					return -1;
 				}
 				long isFile = 0;
@@ -526,7 +527,7 @@ namespace FENSAVEX.Core
 			sb.AppendFormat(" and path>='{0}'", DatabaseAccess.QuoteString(fullPath));
 
             sb.AppendFormat(" and ( path like '{0}%'  or  path='{1}')", DatabaseAccess.QuoteString(path), DatabaseAccess.QuoteString(fullPath));
-            if (!currentFilter.IsEmpty())
+            if (currentFilter != null && !currentFilter.IsEmpty())
 			{
 				if (rootSize == -1)
 				{
@@ -576,7 +577,7 @@ namespace FENSAVEX.Core
 						pathExist = File.Exists(fullPath);
                         TimeSpan sp2 = DateTime.Now - begin;
                     }
-					if (!node.IsFile && !currentFilter.IsEmpty())
+					if (!node.IsFile && currentFilter != null && !currentFilter.IsEmpty())
 					{
 						object obj = DBAccess.GetScalar("select sum(folderSize) from tempFolder where folderId=" + node.ID.ToString() + " group by folderId");
 						if (obj == null)
@@ -636,15 +637,15 @@ namespace FENSAVEX.Core
 		private static FENSAVEXNode GetEmptyNode(string path)
 		{
 			FENSAVEXNode root = new FENSAVEXNode();
-			root.ID = saveRoot.ID;
 			root.FullPath = path;
 			root.Name = path;
 			root.Size = 0;
 			SQLiteDataReader reader =
-				DBAccess.GetData("select parentId, level from folder where path = '" + DatabaseAccess.QuoteString(path) + "'");
+				DBAccess.GetData("select parentId, level, folderId from folder where path = '" + DatabaseAccess.QuoteString(path) + "'");
 			reader.Read();
 			root.ParentID = reader.GetInt32(0);
 			root.Level = reader.GetInt32(1);
+			root.ID = reader.GetInt32(2);
 			reader.Dispose();
 			root.IsFile = false;
 			root.IsRoot = true;
@@ -734,6 +735,7 @@ namespace FENSAVEX.Core
                 reader.Dispose();
                 return flag;
             }
+            reader.Dispose();
             return flag;
         }
 
