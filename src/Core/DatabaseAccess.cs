@@ -304,7 +304,10 @@ namespace FENSAVEX.Core
                 connDisk = new SQLiteConnection();
                 connDisk.ConnectionString = connString.ToString();
                 connDisk.Open();
-				this.Backup(conn, connDisk);
+				// A failed step, such as an I/O error or a full disk, must not be reported as a sync.
+				int rc = this.Backup(conn, connDisk);
+				if (rc != (int)SQLiteErrorCode.Ok)
+					throw new SQLiteException((SQLiteErrorCode)rc, "backup failed");
 				connDisk.Close(); 
                 isChanged = false;
                 IsSyncing = false;
@@ -509,9 +512,9 @@ namespace FENSAVEX.Core
 		/// <summary>
 		/// Copies the "main" database 100 pages per step. Ok pauses 1 ms before the next step, and
 		/// Busy or Locked pauses 250 ms and retries. Any other code, including Done, ends the loop,
-		/// as does syncAbort.
+		/// as does syncAbort. Returns the code of sqlite3_backup_finish, or Ok for an aborted copy.
 		/// </summary>
-		private void Backup(SQLiteConnection source, SQLiteConnection destination)
+		private int Backup(SQLiteConnection source, SQLiteConnection destination)
 		{
 			IntPtr srcHandle = GetConnectionHandle(source);
 			IntPtr dstHandle = GetConnectionHandle(destination);
@@ -549,11 +552,12 @@ namespace FENSAVEX.Core
 			// finish returns the error of a failed step, such as an I/O error or a full disk.
 			rc = sqlite3_backup_finish(backup);
             LogWriter.Instance.WriteToLog("backup done"); 
-			bool failed = rc != (int)SQLiteErrorCode.Ok && !syncAbort;
+			// An aborted copy returns Ok, since a new flush follows it.
+			if (syncAbort)
+				rc = (int)SQLiteErrorCode.Ok;
 			// Clearing the flag here ends the abort; SyncQ clears it too once the flush has ended.
 			syncAbort = false;
-			if (failed)
-				throw new SQLiteException((SQLiteErrorCode)rc, "backup failed");
+			return rc;
 		}
 		#endregion
 
