@@ -53,7 +53,8 @@ namespace FENSAVEX.Core
 			try
 			{
 				WebRequest req = (WebRequest)ar.AsyncState; System.Net.WebResponse resp = req.EndGetResponse(ar);System.IO.Stream stm = resp.GetResponseStream(); 
-				this.ReadVersion(stm);
+				using (resp)
+					this.ReadVersion(stm);
 			}
 			catch
 			{
@@ -89,6 +90,7 @@ namespace FENSAVEX.Core
 
         public void ReadVersion(System.IO.Stream stm)
         {
+            newVersionNumber = null;
             try
             {
                 xmlReader = XmlReader.Create(stm);
@@ -115,6 +117,12 @@ namespace FENSAVEX.Core
                     xmlReader.Read();
                 }
             }
+            // A reply without a Number, or with a part that is not a number, fails here, inside
+            // the caller's try, and not later in HasHighVersion.
+            if (newVersionNumber == null)
+                throw new Exception("The reply has no version number.");
+            foreach (string part in newVersionNumber.Split('.'))
+                Convert.ToInt32(part);
         }
 
         public bool HasHighVersion()

@@ -118,6 +118,11 @@ namespace FENSAVEX.Tests
 
             check.ReadVersion(new MemoryStream(Encoding.UTF8.GetBytes(VersionXml("4.10.0.0"))));
             Assert.False(check.HasHighVersion());
+
+            // A reply without a Number, or with a part that is not a number, must fail while it
+            // is read, inside OnResponse's try.
+            Assert.ThrowsAny<Exception>(() => check.ReadVersion(new MemoryStream(Encoding.UTF8.GetBytes("<?xml version=\"1.0\"?><Version><Description>Fixes</Description></Version>"))));
+            Assert.ThrowsAny<Exception>(() => check.ReadVersion(new MemoryStream(Encoding.UTF8.GetBytes(VersionXml("5.x.0.0")))));
         }
     }
 }
