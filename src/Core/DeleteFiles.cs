@@ -60,7 +60,10 @@ namespace FENSAVEX.Core
 						try {
 							DeleteTheFileEx(fileInfom);
 							if (groupId_pathTable.Contains(fileInfom.GroupId)) {
-								CreateShortcut(fileInfom, (string)groupId_pathTable[fileInfom.GroupId]);
+								try {
+									CreateShortcut(fileInfom, (string)groupId_pathTable[fileInfom.GroupId]);
+								} catch {
+								}
 							}
 						} catch {
 							deniedFileInfoms.Add(fileInfom);
@@ -117,7 +120,7 @@ namespace FENSAVEX.Core
 					for (int i = 0; i < 11; ++i) {
 						deniedFilePath_ex.Append(deniedFilePath[i]);
 					}
-					deniedFilePath_ex.AppendFormat(Localize.GetStr("DeniedInfo"), deniedFilePath.Count);
+					deniedFilePath_ex.AppendFormat(Localize.GetStr("DeniedInfo"), deniedFilePath.Count - 1);
 				} else {
 					foreach (string deniedPath in deniedFilePath) {
 						deniedFilePath_ex.Append(deniedPath);
@@ -198,8 +201,10 @@ namespace FENSAVEX.Core
 				dr = this.databaseAccess.GetData(sql.ToString());
 				if (dr == null)
 					return;
-				if (!dr.Read() || dr.IsDBNull(0))
+				if (!dr.Read() || dr.IsDBNull(0)) {
+					dr.Dispose();
 					return;
+				}
 				int tempId = Convert.ToInt32(dr["folderId"]);
 				long tempSize = (long)Convert.ToDouble(dr["folderSize"]);
 				id = Convert.ToInt32(dr["parentId"]);
@@ -222,17 +227,24 @@ namespace FENSAVEX.Core
 		}
 
 		public void DeleteFileFromDatabase(FileInfom file) {
-			StringBuilder sql = new StringBuilder("DELETE FROM folder WHERE path = \"" + file.Path + "\"");
-			this.databaseAccess.ExecuteSql(DatabaseAccess.QuoteString(sql.ToString()));
+			SQLiteCommand cmd = new SQLiteCommand("DELETE FROM folder WHERE path = @path", this.databaseAccess.conn);
+			cmd.Parameters.AddWithValue("@path", file.Path);
+			cmd.ExecuteNonQuery();
+			cmd.Dispose();
 		}
 
 		public void UpdateOthers() {
 			this.databaseAccess.BeginTransaction();
-			foreach (FileInfom file in this.filePathDeleted) {
-				while (pauseThread) ;
-				this.UpdateParentFolder(file);
-				this.DeleteFileFromDatabase(file);
-				this.CheckDuplicate(file);
+			try {
+				foreach (FileInfom file in this.filePathDeleted) {
+					while (pauseThread) ;
+					this.UpdateParentFolder(file);
+					this.DeleteFileFromDatabase(file);
+					this.CheckDuplicate(file);
+				}
+			} catch {
+				this.databaseAccess.RollBackTransaction();
+				throw;
 			}
 			this.databaseAccess.CommitTransaction();
 		}
