@@ -72,7 +72,9 @@ namespace FENSAVEX.Core {
 			r.Offset(2, 2);
 			r.Width -= 4;
 			r.Height -= 4;
-			g.FillEllipse(new SolidBrush(baseColor), r);
+			SolidBrush sb = new SolidBrush(baseColor);
+			g.FillEllipse(sb, r);
+			sb.Dispose();
 		}
 		public static GraphicsPath GetRoundedRectPath(Rectangle rect, int diameter) {
 			GraphicsPath roundedRect = new GraphicsPath();
