@@ -50,7 +50,7 @@ namespace FENSAVEX.Core
                 IntPtr pWritebuff = handleSVib.AddrOfPinnedObject();
                 // Output area of 64 MiB (67108864 bytes), the same size passed to DeviceIoControl.
                 IntPtr pBitmapBuff = Marshal.AllocHGlobal(67108864);
-                IntPtr pStringBuff = pBitmapBuff;
+                IntPtr pBitmapCursor = pBitmapBuff;
 
                 // A failed call leaves the output unfilled, so null is returned as for no volume.
                 if (!NativeMethods.DeviceIoControl(
@@ -58,7 +58,7 @@ namespace FENSAVEX.Core
                     0x9006F,
                     pWritebuff,
                     Marshal.SizeOf(typeof(STARTING_VCN_INPUT_BUFFER)),
-                    pStringBuff,
+                    pBitmapCursor,
                     67108864,
                     out nBufferSize,
                     IntPtr.Zero))
@@ -68,19 +68,17 @@ namespace FENSAVEX.Core
                     return null;
                 }
 
-                STARTING_VCN_INPUT_BUFFER sResult = (STARTING_VCN_INPUT_BUFFER)Marshal.PtrToStructure(pWritebuff, typeof(STARTING_VCN_INPUT_BUFFER));
-
                 // The output starts with two Int64 values; this skips the first and reads the
                 // second as a bit count.
-                pStringBuff = new IntPtr(pStringBuff.ToInt64() + Marshal.SizeOf(typeof(System.Int64)));
-                long llBitmapBufferSize = (long)Marshal.PtrToStructure(pStringBuff, typeof(System.Int64));
+                pBitmapCursor = new IntPtr(pBitmapCursor.ToInt64() + Marshal.SizeOf(typeof(System.Int64)));
+                long llBitmapBufferSize = (long)Marshal.PtrToStructure(pBitmapCursor, typeof(System.Int64));
 
-                pStringBuff = new IntPtr(pStringBuff.ToInt64() + Marshal.SizeOf(typeof(System.Int64)));
+                pBitmapCursor = new IntPtr(pBitmapCursor.ToInt64() + Marshal.SizeOf(typeof(System.Int64)));
                 // Bits become bytes, plus one so a partial last byte is kept: 1000 bits gives 126
                 // bytes.
                 byte[] btBitmapBuffer = new byte[Convert.ToInt32(llBitmapBufferSize / 8) + 1];
                 // The copy must finish before the unmanaged buffer is freed below.
-                Marshal.Copy(pStringBuff, btBitmapBuffer, 0, btBitmapBuffer.Length);
+                Marshal.Copy(pBitmapCursor, btBitmapBuffer, 0, btBitmapBuffer.Length);
 
                 //Close
                 handleSVib.Free();

@@ -56,7 +56,7 @@ namespace FENSAVEX.Core
         /// give 4; clusters smaller than a record give 0, so extent record counts are taken from
         /// iClusterSize and the record size instead.
         /// </summary>
-        private int iClusterSizeKo;
+        private int iRecordsPerCluster;
 
         public const UInt32 ERROR_SUCCESS = 0x0;
         /// <summary>
@@ -179,7 +179,7 @@ namespace FENSAVEX.Core
 			// GetBytesPerFileRecord both read it.
 			boot = ReadBootSector();
 	        iClusterSize = (boot.BytesPerSector * boot.SectorsPerCluster);
-            iClusterSizeKo = iClusterSize / (int)GetBytesPerFileRecord();
+            iRecordsPerCluster = iClusterSize / (int)GetBytesPerFileRecord();
 	        this.szVolume = volume;
             BYTES_PER_SECTOR = boot.BytesPerSector;
 		}
@@ -404,28 +404,28 @@ namespace FENSAVEX.Core
         }
 
         /// <summary>
-        /// Checks whether the record carries a reparse point tag.
+        /// Checks whether the record carries no reparse point tag.
         /// </summary>
         /// <param name="record"></param>
         /// <returns></returns>
-        private static bool reparsePointHasTag(TableInfom record)
+        private static bool reparsePointHasNoTag(TableInfom record)
         {
-            // FindFirstFile returns the reparse tag in dwReserved0. hasTag starts true, so a path
+            // FindFirstFile returns the reparse tag in dwReserved0. hasNoTag starts true, so a path
             // that can't be found yields true. The find handle is closed only when it was opened.
             WIN32_FIND_DATA wf;
             IntPtr hDir = new IntPtr(-1);
-            bool hasTag = true;
+            bool hasNoTag = true;
             hDir = FindFirstFile(record.Path, out wf);
             if (hDir != new IntPtr(-1))
             {
                 // Mask out the tag
                 if ((wf.dwReserved0 & 0xA000000C) != 0)
                 {
-                    hasTag = false;
+                    hasNoTag = false;
                 }
                 FindClose(hDir);
             }
-            return hasTag;
+            return hasNoTag;
         }
 
         /// <summary>
@@ -434,13 +434,10 @@ namespace FENSAVEX.Core
         /// </summary>
         private void buildPath(long rootKey, TableInfom rootFileRec, Dictionary<long, TableInfom> hashPaths, Scan scan)
         {
-            DateTime beforeBuildPath = DateTime.Now;
-
             if (OnPostScanFile != null)
-                OnPostScanFile((long)scan.currentSize, Localize.GetStr("NTFS_BuildIndexMsg"));
+                OnPostScanFile(scan.currentSize, Localize.GetStr("NTFS_BuildIndexMsg"));
 
             hashPaths.Clear();
-            long key = rootKey;
 
             TableInfom rootRec = new TableInfom();
             rootRec.Id = 1;
@@ -452,14 +449,12 @@ namespace FENSAVEX.Core
             rootRec.Path = szVolume + "\\";
                         
 
-            hashPaths.Add(key, rootRec);
-            hashPaths[key].Size = buildPath(key, hashPaths);
+            hashPaths.Add(rootKey, rootRec);
+            hashPaths[rootKey].Size = buildPath(rootKey, hashPaths);
 
 
             if (OnPostScanFile != null)
-                OnPostScanFile((long)scan.currentSize, Localize.GetStr(this, "NTFS_BuildDatabaseMsg"));
-
-            TimeSpan buildPathTimeSpan = DateTime.Now - beforeBuildPath;
+                OnPostScanFile(scan.currentSize, Localize.GetStr(this, "NTFS_BuildDatabaseMsg"));
         }
 
         
@@ -540,8 +535,7 @@ namespace FENSAVEX.Core
             UInt32 dwRead = 0;
 
             uint chunks = 0;
-            uint d = 0; 
-            uint d0 = 0;
+            uint clustersRead = 0; 
 
             // Byte offset of the extent: LCN × sectors per cluster × bytes per sector, e.g. 786432
             // × 8 × 512 = 3221225472.
@@ -561,18 +555,16 @@ namespace FENSAVEX.Core
             // Holds exactly one record slice. It is the buffer GetRecordInfo sees, and it is
             // reused for every slice.
             IntPtr pRecs = Marshal.AllocHGlobal(1024);
-            int nRecCnt = this.hashByPid.Count;
 
             // Read the extent of clusters record by record
-            for (int r = 1; r <= (long)chunks; r++)
+            for (int r = 1; r <= chunks; r++)
             {
                 // 1024 clusters per read, e.g. 1024 × 4096 bytes = 4 MiB.
                 retVal = FileIO.ReadFile(hVolume, out recs, cRead * boot.BytesPerSector * boot.SectorsPerCluster, ref dwRead);
                 if (!retVal)
                     return retVal;
 
-                d0 += dwRead;
-                d += cRead;
+                clustersRead += cRead;
                 
                 
                 uint pos = 0;
@@ -587,7 +579,6 @@ namespace FENSAVEX.Core
                         while (scan.pauseFlag) ;
 
                     Marshal.Copy(recs, (int)pos, pRecs, 1024);
-                    Base.FILE_RECORD pFileRecord = (Base.FILE_RECORD)Marshal.PtrToStructure(pRecs, typeof(Base.FILE_RECORD));
                     
                     // Post-increment: this slice gets the current index and the next slice the
                     // following one.
@@ -595,7 +586,7 @@ namespace FENSAVEX.Core
                 }
             }
 
-            retVal = FileIO.ReadFile(hVolume, out recs, (uint)((count - d)) * boot.BytesPerSector * boot.SectorsPerCluster, ref dwRead);
+            retVal = FileIO.ReadFile(hVolume, out recs, (uint)((count - clustersRead)) * boot.BytesPerSector * boot.SectorsPerCluster, ref dwRead);
             if (!retVal)
                 return retVal;
 
@@ -607,8 +598,7 @@ namespace FENSAVEX.Core
                     Marshal.FreeHGlobal(pRecs);
                     return true;
                 }
-                Marshal.Copy(recs, (int)pos, pRecs, 1024);
-                Base.FILE_RECORD pFileRecord = (Base.FILE_RECORD)Marshal.PtrToStructure(pRecs, typeof(Base.FILE_RECORD));
+                Marshal.Copy(recs, pos, pRecs, 1024);
 
                 
                 GetRecordInfo(ref pRecs, (uint)irec++, true, true, scan);
@@ -720,12 +710,12 @@ namespace FENSAVEX.Core
             if (lpFileRecord != null)
             {
                 uint recordSize = GetBytesPerFileRecord();
-                uint offset = (uint)lpFileRecord->AttributesOffset;
+                uint offset = lpFileRecord->AttributesOffset;
 
                 while (offset + (uint)sizeof(Base.RECORD_ATTRIBUTE) <= recordSize)
                 {
                     pAttribute = (Base.RECORD_ATTRIBUTE*)((byte*)lpFileRecord + offset);
-                    uint length = (uint)(pAttribute->Length & 0xFFFF);
+                    uint length = pAttribute->Length & 0xFFFF;
                     if (pAttribute->AttributeType == AttributeNumber)
                         return (offset + length <= recordSize) ? pAttribute : null;
                     if (length == 0)
@@ -750,12 +740,12 @@ namespace FENSAVEX.Core
             if (lpFileRecord != null)
             {
                 uint recordSize = GetBytesPerFileRecord();
-                uint offset = (uint)lpFileRecord->AttributesOffset;
+                uint offset = lpFileRecord->AttributesOffset;
 
                 while (offset + (uint)sizeof(Base.RECORD_ATTRIBUTE) <= recordSize)
                 {
                     pAttribute = (Base.RECORD_ATTRIBUTE*)((byte*)lpFileRecord + offset);
-                    uint length = (uint)(pAttribute->Length & 0xFFFF);
+                    uint length = pAttribute->Length & 0xFFFF;
                     if (pAttribute->AttributeType == AttributeNumber)
                         return (offset + length <= recordSize) ? new IntPtr(pAttribute) : IntPtr.Zero;
                     if ((int)pAttribute->AttributeType == -1 || length == 0)
@@ -777,12 +767,12 @@ namespace FENSAVEX.Core
                 uint recordSize = GetBytesPerFileRecord();
                 // With resetOff, the walk starts at the fixed offset 48 instead of the header's
                 // AttributesOffset.
-                uint offset = resetOff ? 48u : (uint)lpFileRecord->AttributesOffset;
+                uint offset = resetOff ? 48u : lpFileRecord->AttributesOffset;
 
                 while (offset + (uint)sizeof(Base.RECORD_ATTRIBUTE) <= recordSize)
                 {
                     pAttribute = (Base.RECORD_ATTRIBUTE*)((byte*)lpFileRecord + offset);
-                    uint length = (uint)(pAttribute->Length & 0xFFFF);
+                    uint length = pAttribute->Length & 0xFFFF;
                     if (pAttribute->AttributeType == AttributeNumber)
                         return (offset + length <= recordSize) ? new IntPtr(pAttribute) : IntPtr.Zero;
                     if ((int)pAttribute->AttributeType == -1 || length == 0)
@@ -850,8 +840,6 @@ namespace FENSAVEX.Core
             FileIO.ReadFile(hVolume, out vClusters, bytesPerFileRncord, ref iNumByte);
             IntPtr pClusters = Marshal.AllocHGlobal((int)iNumByte);
             Marshal.Copy(vClusters, 0, pClusters, (int)iNumByte);
-            
-            Base.FILE_RECORD pFileRecord = (Base.FILE_RECORD)Marshal.PtrToStructure(pClusters, typeof(Base.FILE_RECORD));
 
             lpFileRecord = pClusters;
             return true;
@@ -943,8 +931,8 @@ namespace FENSAVEX.Core
             if (lpFileRecord != null)
             {
                 uint recordSize = GetBytesPerFileRecord();
-                uint usaOffset = (uint)lpFileRecord->Ntfs.UsaOffset;
-                uint usaCount = (uint)lpFileRecord->Ntfs.UsaCount;
+                uint usaOffset = lpFileRecord->Ntfs.UsaOffset;
+                uint usaCount = lpFileRecord->Ntfs.UsaCount;
                 // Both the array and the strides it covers must fit in the record. A 1024-byte
                 // record allows UsaCount up to 3, since 2 × 512 = 1024. UsaCount 0 skips the loop
                 // and returns true.
@@ -993,8 +981,8 @@ namespace FENSAVEX.Core
                 if (lpNra->Attribute.NonResident == 0)
                     return 0;
                 uint nr = 0;
-                uint attrLength = (uint)(lpNra->Attribute.Length & 0xFFFF);
-                uint pos = (uint)lpNra->RunArrayOffset;
+                uint attrLength = lpNra->Attribute.Length & 0xFFFF;
+                uint pos = lpNra->RunArrayOffset;
                 while (pos < attrLength && ((byte*)lpNra)[pos] != 0)
                 {
                     uint len = RunLength(((byte*)lpNra) + pos);
@@ -1024,13 +1012,13 @@ namespace FENSAVEX.Core
             for (int j = 0; j < lpClusters->ExtentsCount; j++)
             {
                 bool oversigned;
-                ulong num2 = RunDataLCN(rptr, out oversigned);
-                // A negative offset arrives as its magnitude minus one, so subtracting num2 + 1
+                ulong lcnOffset = RunDataLCN(rptr, out oversigned);
+                // A negative offset arrives as its magnitude minus one, so subtracting lcnOffset + 1
                 // applies it. An offset of −16 arrives as 15.
                 if (oversigned)
-                    LCN -= (num2 + 1);
+                    LCN -= (lcnOffset + 1);
                 else
-                    LCN += num2;
+                    LCN += lcnOffset;
 
                 NextVcn = RunDataLength(rptr);
                 lpClusters->Extents[j].LCN = LCN;
@@ -1059,7 +1047,7 @@ namespace FENSAVEX.Core
             ulong ml = 0;
             for (byte cl = Convert.ToByte(c & 0x0f); cl > 0; cl--)
             {
-                ml = (ml << 8) + ((byte*)lpRun)[cl];
+                ml = (ml << 8) + lpRun[cl];
             }
             return ml;
         }
@@ -1096,12 +1084,12 @@ namespace FENSAVEX.Core
                     OB += 1;
                 }
 
-            for (int l = ((int)(FB + OB - 1)); l > FB; l--)
+            for (int l = FB + OB - 1; l > FB; l--)
             {
                 if (bOverSigned)
                     result = (result << 8) + (ulong)(0xFF - lpRun[l]);
                 else
-                    result = (result << 8) + (ulong)(lpRun[l]);
+                    result = (result << 8) + lpRun[l];
             }
             return result;
         }
@@ -1118,7 +1106,7 @@ namespace FENSAVEX.Core
             // power of two: 0xF6 gives 256 − 246 = 10, and 1 << 10 = 1024 bytes.
             uint bytesPerFileRecord = 0;
             if (boot.ClustersPerFileRecord < 0x80)
-                bytesPerFileRecord = (UInt32)(boot.ClustersPerFileRecord * boot.SectorsPerCluster * boot.BytesPerSector);
+                bytesPerFileRecord = boot.ClustersPerFileRecord * boot.SectorsPerCluster * boot.BytesPerSector;
             else
                 bytesPerFileRecord = (UInt32)(1 << (256 - (int)boot.ClustersPerFileRecord));
             return bytesPerFileRecord;
