@@ -55,10 +55,10 @@ namespace FENSAVEX.Core
 
             public int dwReserved1;
 
-            [MarshalAs(UnmanagedType.ByValTStr, SizeConst = 260)]
+            [MarshalAs(UnmanagedType.ByValTStr, SizeConst = MAX_PATH)]
             public string cFileName;
 
-            [MarshalAs(UnmanagedType.ByValTStr, SizeConst = 14)]
+            [MarshalAs(UnmanagedType.ByValTStr, SizeConst = MAX_ALTERNATE)]
             public string cAlternate;
         }
 
@@ -484,43 +484,42 @@ namespace FENSAVEX.Core
         /// <returns>True when success, false when fail</returns>
         private bool DoScanNTFS()
         {
-            bool failure = false;
+            bool success = false;
 
             if ((this.ntfs != null) && (this.mft != null))
             {
                 if (this.ntfs.GetMftCursorPosition() < this.mft.NumberOfRecord)
                 {
                     // Always rewinds to record 0, so each call reads the table from its start.
-                    uint idx = 0;
-                    uint readmftStatus = this.ntfs.SetMftCursorPosition(idx);
-                    // Status codes other than those listed leave failure false and show no
+                    uint readmftStatus = this.ntfs.SetMftCursorPosition(0);
+                    // Status codes other than those listed leave success false and show no
                     // message.
                     switch (readmftStatus)
                     {
-                        case 0:
-                            failure = this.ntfs.MftRead(this); // Updated failure's value!
+                        case Ntfs.ERROR_SUCCESS:
+                            success = this.ntfs.MftRead(this); // Updated success's value!
                             break;
-                        case 1:
-                        case 2:
+                        case Ntfs.ERROR_MFT_IS_NULL:
+                        case Ntfs.ERROR_MFT_NOT_INIT:
                             MessageBox.Show("The MFT information object is null or not initialized !. " + "Call the method 'RetrievesMftInfos()' before read the MFT zone.", "Message", MessageBoxButtons.OK, MessageBoxIcon.Hand);
                             break;
-                        case 9:
+                        case Ntfs.ERROR_MFT_CURSOR_READING_OUT_OF_RANGE:
                             MessageBox.Show("The reading cursor in the MFT zone is over the last mft index record !.\r\n" + "Or we reach the end of the MFT zone.", "Message", MessageBoxButtons.OK, MessageBoxIcon.Hand);
                             break;
-                        case 10:
+                        case Ntfs.ERROR_MFT_EOF:
                             MessageBox.Show("The end of MFT is reached !.", "Message", MessageBoxButtons.OK, MessageBoxIcon.Exclamation);
                             break;
                     }
                 }
             }
-            return failure;
+            return success;
         }
 
         /// <summary>Start Ntfs Scan on given path</summary>
         /// <returns>True when success, false when fail</returns>
         public bool StartScanNTFSDrive(string path)
         {
-            bool failure = true;
+            bool success = true;
 
             IntPtr invalidHandle = new IntPtr(-1);
             this.disk = new Disk();
@@ -559,14 +558,14 @@ namespace FENSAVEX.Core
                 try
                 {
                     this.scanFolderCount = 0;
-                    failure = DoScanNTFS();
+                    success = DoScanNTFS();
                     // Here false means the read failed.
-                    if (failure == false)
+                    if (success == false)
                     {
                         LogWriter.Instance.WriteToLog("DoscanNTFS return false");
                         this.disk.Close();
                         this.DBAccess.RollBackTransaction();
-                        return failure;
+                        return success;
                     }
 
                     DBAccess.ExecuteSql(strBuilder.ToString());
@@ -601,7 +600,6 @@ namespace FENSAVEX.Core
                 }
             }
 
-            DateTime start2 = DateTime.Now;
             if (this.cancelFlag == true)
             {
                 return true;
@@ -609,9 +607,7 @@ namespace FENSAVEX.Core
             this.duplicateFiles = new SameFiles();
             this.duplicateFiles.OnScanDuplicateFiles += new SameFiles.ScanDuplicateFilesEvent(this.ScanDuplicateFiles);
             this.duplicateFiles.CaculateAddSetGroupId();
-            TimeSpan span3 = DateTime.Now - start2;
-
-            return failure;
+            return success;
         }
 
         private void ScanDuplicateFiles(float scanFileNum, string fileName)
@@ -724,8 +720,8 @@ namespace FENSAVEX.Core
                     this.OnScanFolderProgress(this.currentSize, fi.FullName);
                 }
                 tableItem.Id = fileToBeInsertedCount;
-                tableItem.Path = fi.FullName.ToString();
-                tableItem.Name = fi.Name.ToString();
+                tableItem.Path = fi.FullName;
+                tableItem.Name = fi.Name;
                 tableItem.Size = fi.Length;
                 tableItem.ParentId = folderId;
                 tableItem.Level = this.level + 1;
