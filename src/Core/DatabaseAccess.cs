@@ -115,7 +115,7 @@ namespace FENSAVEX.Core
         public static string QuoteString(string para)
         {
             // Doubles single quotes for SQL string literals, so it's becomes it''s.
-            return para = para.Replace("'", "''");
+            return para.Replace("'", "''");
         }
 
         public static string[] QuoteStrings(string[] para)
@@ -436,8 +436,7 @@ namespace FENSAVEX.Core
 			SQLiteCommand command = new SQLiteCommand(conn);
 			command.CommandText = sql;
 			// The reader is left open, and the caller has to dispose it.
-			SQLiteDataReader reader = command.ExecuteReader();
-			return reader;
+			return command.ExecuteReader();
         }
 
 		/// <summary>
@@ -448,8 +447,7 @@ namespace FENSAVEX.Core
 		{
 			// Reuses the single shared command, so each call replaces its CommandText.
 			command.CommandText = sql;
-			var result = command.ExecuteNonQuery();
-			return result;
+			return command.ExecuteNonQuery();
 		}
 
 		public bool TestData(string sql)
@@ -568,7 +566,7 @@ namespace FENSAVEX.Core
 		{
 			// Follows the private fields _sql._sql.handle inside System.Data.SQLite. If any of
 			// those fields has a different name, GetField returns null and GetValue throws.
-			return (IntPtr)GetPrivateFieldValue(GetPrivateFieldValue(GetPrivateFieldValue((object)source, "_sql"), "_sql"), "handle");
+			return (IntPtr)GetPrivateFieldValue(GetPrivateFieldValue(GetPrivateFieldValue(source, "_sql"), "_sql"), "handle");
 		}
 
 		static private object GetPrivateFieldValue(object instance, string fieldName)

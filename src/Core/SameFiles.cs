@@ -23,7 +23,7 @@ namespace FENSAVEX.Core
 
         private string excludeType = new IniFile(DatabaseAccess.GetAppDataPath() + "\\configurationFile.ini").ReadString("duplicates", "excludeType", ".dll,.bat,.temp");
 
-        private long size = (long)(Convert.ToDouble(new IniFile(DatabaseAccess.GetAppDataPath() + "\\configurationFile.ini").ReadDouble("duplicates", "size", 1)));
+        private long size = (long)new IniFile(DatabaseAccess.GetAppDataPath() + "\\configurationFile.ini").ReadDouble("duplicates", "size", 1);
 
         private DatabaseAccess databaseAccess = FENSAVEXNode.DBAccess;
 
@@ -121,12 +121,12 @@ namespace FENSAVEX.Core
 
         private SQLiteDataReader GetDuplicatesFromDataBase()
         {
-            StringBuilder excludeType = new StringBuilder();
+            StringBuilder includeType = new StringBuilder();
             StringBuilder folderPath = new StringBuilder();
-            this.AddIncludeExtension(excludeType);
+            this.AddIncludeExtension(includeType);
             this.AddIncludePath(folderPath);
 
-            string sqlComm = "SELECT * FROM folder WHERE groupId IN (SELECT groupId FROM folder WHERE groupId <> -1 " + folderPath + excludeType + " ) " + excludeType + " ORDER BY folderSize DESC, groupId ASC, folderName ASC, modifyTime ASC";
+            string sqlComm = "SELECT * FROM folder WHERE groupId IN (SELECT groupId FROM folder WHERE groupId <> -1 " + folderPath + includeType + " ) " + includeType + " ORDER BY folderSize DESC, groupId ASC, folderName ASC, modifyTime ASC";
             return this.databaseAccess.GetData(sqlComm);
         }
 
@@ -812,7 +812,7 @@ namespace FENSAVEX.Core
                       
                         return null;
                     }
-                    path.Append("AND path NOT LIKE \"" + EscapeText(toBeRemovedFolder) + "%\" ").ToString();
+                    path.Append("AND path NOT LIKE \"" + EscapeText(toBeRemovedFolder) + "%\" ");
                 }
             }
             return path.ToString();
