@@ -32,7 +32,7 @@ namespace FENSAVEX.Core
 				int numBytesToRead = (int)sourceFileStream.Length;
 				int numBytesRead = 0;
 
-				if (sourceFileStream.Read(sourceBytes, numBytesRead, (int)numBytesToRead) != numBytesToRead)
+				if (sourceFileStream.Read(sourceBytes, numBytesRead, numBytesToRead) != numBytesToRead)
 				{
 					throw new ApplicationException();
 				}

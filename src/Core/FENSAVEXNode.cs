@@ -548,13 +548,9 @@ namespace FENSAVEX.Core
             //按照大小降序不有利于后面的排序显示 
 			sb.Append(" order by  folderSize desc");
 
-            DateTime begin = DateTime.Now;
-
             //读取sql中的内容
 
 			SQLiteDataReader reader = dbAccess.GetData(sb.ToString());
-
-            TimeSpan sp1 = DateTime.Now - begin;
 
 			bool pathExist = false;
             //bug 读取文本时候 会占用文本的输出流 在取出数据时要close掉 进程占用问题
@@ -575,7 +571,6 @@ namespace FENSAVEX.Core
 					if (map.Count == 0)
 					{
 						pathExist = File.Exists(fullPath);
-                        TimeSpan sp2 = DateTime.Now - begin;
                     }
 					if (!node.IsFile && currentFilter != null && !currentFilter.IsEmpty())
 					{
@@ -586,7 +581,6 @@ namespace FENSAVEX.Core
 						{
 							node.Size = (long)obj;
 						}
-						TimeSpan span2 = DateTime.Now - begin;
                     }
                     //把 一条函数记录 加入到 map 哈希对象中
 					map.Add(node.ID, node);
@@ -596,11 +590,8 @@ namespace FENSAVEX.Core
 						break;
 					}
 				}
-				TimeSpan sp3 = DateTime.Now - begin;
 				reader.Dispose();
-				TimeSpan sp4 = DateTime.Now - begin;
 			}
-			TimeSpan sp5 = DateTime.Now - begin;
 			//对 取出的每条记录 构成 父子关系
 			foreach (FENSAVEXNode n in map.Values)
 			{
@@ -623,7 +614,6 @@ namespace FENSAVEX.Core
 			}
             //使得节点信息根据 size 大小 进行 具体的排序
             SortChildNodes(root);
-			TimeSpan seconds = (DateTime.Now - begin);
 			saveRoot = root;
 			return root;
 		}
@@ -759,8 +749,6 @@ namespace FENSAVEX.Core
         public void UpdateParentFolder(FENSAVEXNode node)
         {
 			string sql;
-			StringBuilder sb = new StringBuilder();
-			sb.AppendFormat("");
 			string Databaseroot = GetDatabaseRootPath();
 			long folderId = node.ID;
 			long parentId = node.ParentID;
@@ -869,9 +857,7 @@ namespace FENSAVEX.Core
 			object obj = 0;
 			if (DBAccess != null)
 			{
-				DateTime begin = DateTime.Now;
 				obj = DBAccess.GetScalar(sql);
-				TimeSpan sp1 = DateTime.Now - begin;
 			}
 			return Convert.ToInt32(obj);
 		}
@@ -892,9 +878,7 @@ namespace FENSAVEX.Core
 			object obj = 0;
 			if (DBAccess != null)
 			{
-				DateTime begin = DateTime.Now;
 				obj = DBAccess.GetScalar(sql);
-				TimeSpan sp2 = DateTime.Now - begin;
 			}
 			int count = Convert.ToInt32(obj);
 			if (count != 0)
@@ -1007,9 +991,7 @@ namespace FENSAVEX.Core
 		{
 
 			string sql = "select folderSize from folder where path=" + path;
-			long size = (long)DBAccess.GetScalar(sql);
-
-			return size;
+			return (long)DBAccess.GetScalar(sql);
 
 
 		}
@@ -1019,9 +1001,7 @@ namespace FENSAVEX.Core
 		{
 
 			string sql = "select fileExtension from folder where path=" + path;
-			string extension = DBAccess.GetScalar(sql) as string;
-
-			return extension;
+			return DBAccess.GetScalar(sql) as string;
 
 
 		}
@@ -1031,9 +1011,7 @@ namespace FENSAVEX.Core
 		{
 
 			string sql = "select modifyTime from folder where path=" + path;
-			string modifyTime = DBAccess.GetScalar(sql) as string;
-
-			return modifyTime;
+			return DBAccess.GetScalar(sql) as string;
 
 
 		}
@@ -1044,9 +1022,7 @@ namespace FENSAVEX.Core
 		{
 
 			string sql = "select createTime from folder where path=" + path;
-			string creatTime = DBAccess.GetScalar(sql) as string;
-
-			return creatTime;
+			return DBAccess.GetScalar(sql) as string;
 
 
 		}

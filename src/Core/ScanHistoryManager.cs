@@ -57,8 +57,7 @@ namespace FENSAVEX.Core
             string iniSection = "";
             if (System.IO.File.Exists(path + "History.ini"))
             {
-                string driversName = historyFile.ReadString("Drivers", "DriverNames", "");
-                iniSection = driversName;
+                iniSection = historyFile.ReadString("Drivers", "DriverNames", "");
             }
             else
             {
