@@ -129,13 +129,11 @@ namespace FENSAVEX
             // (x86)".
             if (programPath.EndsWith(" (x86)"))
             {
-                string temp = programPath.Replace(" (x86)", "");
-                excludeFolders = excludeFolders + "|" + temp;
+                excludeFolders = excludeFolders + "|" + programPath.Replace(" (x86)", "");
             }
             else
             {
-                string temp = programPath + " (x86)";
-                excludeFolders = excludeFolders + "|" + temp;
+                excludeFolders = excludeFolders + "|" + programPath + " (x86)";
             }
             excludeFolders = GetExcludePath(excludeFolders);
             // Every part was appended as "|" plus a path, so the list starts with a pipe. Trim

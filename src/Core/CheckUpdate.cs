@@ -77,8 +77,7 @@ namespace FENSAVEX.Core
 				StringBuilder sb = new StringBuilder();
 				// The localized text gets "\n" as argument 0 and the description as argument 1.
 				sb.AppendFormat(Localize.GetStr("NewVersionMsg") + "\r\n", "\n", this.description);
-				MessageBoxIcon icon = MessageBoxIcon.Question;
-				if (System.Windows.Forms.MessageBox.Show(sb.ToString(), Localize.GetStr("CheckUpdate"), MessageBoxButtons.YesNo, icon) == DialogResult.Yes)
+				if (System.Windows.Forms.MessageBox.Show(sb.ToString(), Localize.GetStr("CheckUpdate"), MessageBoxButtons.YesNo, MessageBoxIcon.Question) == DialogResult.Yes)
 				{  // open update URL
 					if (OnOpenBrowser != null)
 					{

@@ -21,7 +21,6 @@ namespace FENSAVEX.Core {
 		}
 
 		public static Image AppendBorder(Image original, int borderWidth) {
-			Color c = Color.White;
 			Size sz = new Size(original.Width + borderWidth * 2, original.Height + borderWidth * 2);
 
 			Bitmap b = new Bitmap(sz.Width, sz.Height);
@@ -54,8 +53,8 @@ namespace FENSAVEX.Core {
 			return int.Parse(hexString, NumberStyles.HexNumber, null);
 		}
 
-		public static int ByteToHex(string byteString) {
-			return byte.Parse(byteString, NumberStyles.HexNumber);
+		public static int HexToByte(string hexString) {
+			return byte.Parse(hexString, NumberStyles.HexNumber);
 		}
 
 		public static Rectangle GetPaddingRect(Rectangle src, int top, int left, int bottom, int right) {
@@ -78,12 +77,10 @@ namespace FENSAVEX.Core {
 		}
 		public static GraphicsPath GetRoundedRectPath(Rectangle rect, int diameter) {
 			GraphicsPath roundedRect = new GraphicsPath();
-			Rectangle arc = rect;
-			int diameter1 = diameter;
-			roundedRect.AddArc(arc.X, arc.Y, diameter, diameter, 180, 90);
-			roundedRect.AddArc(arc.X + arc.Width - diameter, arc.Y, diameter, diameter, 270, 90);
-			roundedRect.AddArc(arc.X + arc.Width - diameter, arc.Y + arc.Height - diameter, diameter, diameter, 0, 90);
-			roundedRect.AddArc(arc.X, arc.Y + arc.Height - diameter, diameter, diameter, 90, 90);
+			roundedRect.AddArc(rect.X, rect.Y, diameter, diameter, 180, 90);
+			roundedRect.AddArc(rect.X + rect.Width - diameter, rect.Y, diameter, diameter, 270, 90);
+			roundedRect.AddArc(rect.X + rect.Width - diameter, rect.Y + rect.Height - diameter, diameter, diameter, 0, 90);
+			roundedRect.AddArc(rect.X, rect.Y + rect.Height - diameter, diameter, diameter, 90, 90);
 			roundedRect.CloseAllFigures();
 			return roundedRect;
 		}
