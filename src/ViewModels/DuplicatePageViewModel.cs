@@ -123,8 +123,6 @@ namespace FENSAVEX.ViewModels {
             // StrFormatByteSizeW.
             long totalSizeLong = 0;
             if (theFiles != null) {
-                // ReSharper disable once UnusedVariable
-                int cnt = theFiles.Count;
                 foreach (FileInfom fileInfo in theFiles) {
                     totalSizeLong += fileInfo.Size;
                 }
@@ -220,7 +218,7 @@ namespace FENSAVEX.ViewModels {
             Selected = SomeFilesSelected();
         }
 
-        private void ShowDeleteProcess(float sender) {
+        private void ShowDeleteProcess(float percent) {
         }
 
         private void Delete_ExecCommand(object sender) {

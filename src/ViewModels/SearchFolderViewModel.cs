@@ -369,19 +369,18 @@ namespace FENSAVEX.ViewModels
                 }
                 catch { }
             }
-            DriveInfo drive = scanDrive;            
             // The NTFS path is used only for local NTFS drives; the format name is compared
             // case-insensitively.
-            if (drive != null && drive.DriveType.ToString() != "Network" && string.Compare(drive.DriveFormat, "ntfs", true) == 0)
+            if (scanDrive != null && scanDrive.DriveType.ToString() != "Network" && string.Compare(scanDrive.DriveFormat, "ntfs", true) == 0)
             {                
                 LogWriter.Instance.WriteToLog("NTFS scan, driver letter {0}", scanDrive.Name);                
-                if (!scan.StartScanNTFSDrive(drive.Name))
+                if (!scan.StartScanNTFSDrive(scanDrive.Name))
                 {                    
                     // Resets the progress count so the fallback scan does not add to the failed
                     // NTFS attempt.
                     FolderCount = 0;
                     LogWriter.Instance.WriteToLog("NTFS scan failed, start normal scan, driver letter {0}", scanDrive.Name);                    
-                    scan.StartScan(drive.Name);
+                    scan.StartScan(scanDrive.Name);
                 }
             }
             else

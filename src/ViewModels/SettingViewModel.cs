@@ -463,9 +463,8 @@ namespace FENSAVEX.ViewModels
 
             for (int i = 1; i <= ObjColors.FolderColors.Count; i++)
             {
-                string k = "folder";
                 string folder = ObjColors.FolderColors[i - 1];
-                ini.WriteString(k, "key" + i.ToString(), folder);
+                ini.WriteString("folder", "key" + i.ToString(), folder);
 
             }
 
