@@ -59,7 +59,7 @@ namespace FENSAVEX.Models
 
                 // Rounds to two decimals through a string, so 45.678 becomes 45.68. Both
                 // conversions use the current culture.
-                usedPercent = Convert.ToDouble( value.ToString("0.00")); ; 
+                usedPercent = Convert.ToDouble( value.ToString("0.00")); 
             }
         }
 

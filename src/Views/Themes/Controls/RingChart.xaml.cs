@@ -77,12 +77,10 @@ namespace FENSAVEX.Views.Themes.Controls
         /// <param name="rootPath"></param>
         public void RingChartLoad(int currentLevel, string rootPath)
         {
-            int theMaxLevel = this.maxLevel;
-
             // Only a level-0 load sets the path GotoRoot returns to.
             if (currentLevel == 0)
                 this.rootPathStr = rootPath;
-            var nodeLoaded = FENSAVEXNode.Load(rootPath, currentLevel, theMaxLevel);
+            var nodeLoaded = FENSAVEXNode.Load(rootPath, currentLevel, this.maxLevel);
             this.currentLevel = currentLevel;
             // Set even when nothing loaded, so a later resize does not rebuild.
             this.SelectedNode = nodeLoaded;
@@ -333,9 +331,8 @@ namespace FENSAVEX.Views.Themes.Controls
                 return;
             oldNode = node;
             this.rootLevel = parentNode.Level;
-            // These locals shadow the fields of the same names; the fields keep their values here.
+            // This local shadows the field of the same name; the field keeps its value here.
             float oldRootStartAngle = childStartAngel;
-            float parentStartAngel = parentNode.StartAngle;
             // Segment angle of the old centre within the parent; e.g. size 25 of 100 gives 90
             // degrees.
             float oldRootSweepAngle = node.Size * 360.0f / parentNode.Size;
@@ -356,10 +353,6 @@ namespace FENSAVEX.Views.Themes.Controls
 
             for (int i = 0; i < 10; i++)
             {
-                var timer = new Stopwatch();
-
-                timer.Start();
-
                 // Each step closes an equal share of the opening, given as a percent of what is
                 // still open and truncated to int; e.g. a share of 27 gives 2700 / 360 = 7, then
                 // 2700 / 333 = 8.
@@ -373,7 +366,6 @@ namespace FENSAVEX.Views.Themes.Controls
                     ObjectAnimationUsingKeyFrames keyframe = BuildAnimation(item, i);
                     backboard.Children.Add(keyframe);
                 }
-                timer.Stop();
             }
 
             // Read by Collapseboard_Completed to turn the rebuilt chart to where the animation
@@ -449,14 +441,13 @@ namespace FENSAVEX.Views.Themes.Controls
             }
             else
             {
-                float k = 300 / (node.Level - this.rootLevel);
                 // Needs Parent for every node deeper than the first ring.
                 node.Color = node.Parent.Color;
                 if (node.IsFile)
                 {
-                    node.Color = node.Color = FENSAVEXDrawing.GetColor("ordinal");
+                    node.Color = FENSAVEXDrawing.GetColor("ordinal");
                     if (node.IsImageFile())
-                        node.Color = node.Color = FENSAVEXDrawing.GetColor("image");
+                        node.Color = FENSAVEXDrawing.GetColor("image");
                     if (Integrate.IsPro)
                         if (node.groupId != -1)
                             node.Color = FENSAVEXDrawing.GetColor("duplicate");
@@ -483,7 +474,7 @@ namespace FENSAVEX.Views.Themes.Controls
             // The centre at level 0 does not react to clicks.
             if (node.Level == 0)
                 return;
-            this.SelectedNode = node; ;
+            this.SelectedNode = node;
             // The history push and the actual move happen when the fade-out completes.
             this.RingChartFadeOut();
             this.RaiseEvent(new RoutedEventArgs(SelectedNodeChangedEvent, this));
@@ -556,8 +547,6 @@ namespace FENSAVEX.Views.Themes.Controls
                 BuildFENSAVEXNode(parent, this.rootLevel);
                 return;
             }
-            float parentSweepAngle = this.oldRootStartAngle;
-            float nodeStartAngle = (360.0F - (node.Size * 360.0F / parent.Size)) / 2.0F;
             float nodeSweepAngle = 0;
             // A zero-size parent leaves the sweep at 0, so each of the ten steps closes 36
             // degrees.
@@ -635,9 +624,7 @@ namespace FENSAVEX.Views.Themes.Controls
             }
 
             // The centre label fades in after a 0.5 s delay, as the shapes finish.
-            DoubleAnimation backAnimation = RootFadeIn();
-
-            storyboard.Children.Add(backAnimation);
+            storyboard.Children.Add(RootFadeIn());
             this.BeginStoryboard(storyboard);
             node.IsRoot = true;
             this.SelectedNode = node;
@@ -760,8 +747,7 @@ namespace FENSAVEX.Views.Themes.Controls
                 }
             }
 
-            DoubleAnimation rootAnim = this.RootFadeIn();
-            storyboard.Children.Add(rootAnim);
+            storyboard.Children.Add(this.RootFadeIn());
             this.BeginStoryboard(storyboard);
             this.rootTextBlock.Opacity = 1;
         }
